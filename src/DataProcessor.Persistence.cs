@@ -1,0 +1,7 @@
+using System.Collections.Concurrent;
+using System.Text.Json;
+using System.Timers;
+
+namespace BriviTro
+{
+}
