@@ -311,7 +311,7 @@ namespace BriviTro
                     string[] messages = response.Split(['|'], StringSplitOptions.RemoveEmptyEntries);
                     foreach (var msg in messages)
                     {
-                        var parts = msg.Split(";");
+                        var parts = msg.Split(';');
                         if (parts[0].Trim() == "Login" && parts.Length > 1)
                         {
                             // Any second field other than "OK" counts as a rejection, e.g.

@@ -537,7 +537,7 @@ namespace BriviTro
                     var newVal = prop.GetValue(data);
                     // On the first tick the stored value is null, so every non-null value counts
                     // as a change and flashes once.
-                    var oldVal = prevValues.GetValueOrDefault(prop.Name);
+                    prevValues.TryGetValue(prop.Name, out var oldVal);
 
                     if (!Equals(newVal, oldVal))
                     {

@@ -1,6 +1,0 @@
-using System.Collections.Concurrent;
-using System.Timers;
-
-namespace BriviTro
-{
-}
