@@ -20,14 +20,11 @@ namespace BriviTro
     public static class AlertService
     {
         // SMTP configuration для Exchange Online (Office 365)
-        private const string SmtpHost = "smtp-mail.outlook.com";
-        private const int SmtpPort = 587;
         private const string SmtpUsername = "system@alerts.example";
         private const string EmailFrom = "sender@alerts.example";
         private const string EmailTo = "monitor@alerts.example";
 
         // Push API configuration
-        private const string PushApiUrl = "https://push-api.example/fcmpushs/";
         private const string PushTargetChannel = "bt";
         private const string PushSender = "notifier@alerts.example";
 
@@ -222,7 +219,7 @@ namespace BriviTro
             // Fetched on every send; nothing is cached between alerts.
             string password = CredentialHelper.GetEmailPassword();
 
-            using (var smtpClient = new SmtpClient(SmtpHost, SmtpPort))
+            using (var smtpClient = new SmtpClient(AppSettings.Instance.SmtpHost, AppSettings.Instance.SmtpPort))
             {
                 // Port 587 uses STARTTLS, which SmtpClient performs only when EnableSsl is true.
                 smtpClient.EnableSsl = true;
@@ -320,7 +317,7 @@ namespace BriviTro
                 httpClient.DefaultRequestHeaders.Add("Authorization", CredentialHelper.GetPushAuthToken());
 
                 var content = new StringContent(json, Encoding.UTF8, "application/json");
-                var response = await httpClient.PostAsync(PushApiUrl, content);
+                var response = await httpClient.PostAsync(AppSettings.Instance.PushApiUrl, content);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -55,6 +55,11 @@ namespace BriviTro
         /// <summary>Push API bildirimi etkinleştirildi mi?</summary>
         public bool EnablePushAlert { get; set; } = false;
 
+        // Bildirim hedefleri (AlertService bunları okur)
+        public string SmtpHost { get; set; } = "smtp-mail.outlook.com";
+        public int SmtpPort { get; set; } = 587;
+        public string PushApiUrl { get; set; } = "https://push-api.example/fcmpushs/";
+
         // === YR Scheduler ayarları ===
         public bool YRSchedulerEnabled { get; set; } = true;
         /// <summary>
