@@ -12,6 +12,7 @@ import os
 import ssl
 import subprocess
 import threading
+import time
 
 from aiosmtpd.controller import Controller
 from aiosmtpd.handlers import Mailbox
@@ -23,7 +24,7 @@ def make_certificate(cert_dir):
     if not (os.path.exists(cert) and os.path.exists(key)):
         os.makedirs(cert_dir, exist_ok=True)
         subprocess.run(['openssl', 'req', '-x509', '-newkey', 'rsa:2048', '-nodes', '-days', '365',
-                        '-keyout', key, '-out', cert, '-subj', '/CN=localhost',
+                        '-keyout', key, '-out', cert, '-subj', f'/CN=localhost/O=SMTP stand-in {int(time.time())}',
                         '-addext', 'subjectAltName=DNS:localhost,IP:127.0.0.1'],
                        check=True, capture_output=True)
     return cert, key
