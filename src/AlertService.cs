@@ -62,11 +62,13 @@ namespace BriviTro
                             _failureAlertSentToday)
                         {
                             Logger.LogInfo("AlertService: Bugün zaten hata bildirimi gönderildi, atlanıyor.");
-                            // The lock is released between this check and setting the flag below,
-                            // so two failures arriving close together can both get past it and
-                            // both send.
                             return;
                         }
+                        // The day is taken under the same lock as the check, so a second failure
+                        // arriving while this one is still sending is skipped; it is given back
+                        // below if no channel delivers.
+                        _lastFailureAlertDate = DateTime.Today;
+                        _failureAlertSentToday = true;
                     }
 
                     // These flags record whether each channel delivered; a channel that is turned
@@ -121,15 +123,14 @@ namespace BriviTro
                         }
                     }
 
-                    // En az bir tanesi gönderildiyse flag'i set et
-                    if (emailSent || pushSent)
+                    // Hiçbiri gönderilemediyse flag'i geri al
+                    if (!emailSent && !pushSent)
                     {
-                        // The day is marked only when at least one channel delivered; if both
+                        // The day stays marked only when at least one channel delivered; if both
                         // fail, the next failure tries again the same day.
                         lock (_alertLock)
                         {
-                            _lastFailureAlertDate = DateTime.Today;
-                            _failureAlertSentToday = true;
+                            _failureAlertSentToday = false;
                         }
                     }
                 }

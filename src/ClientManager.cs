@@ -141,6 +141,7 @@ namespace BriviTro
                 }
             }
             _activeClients.Clear();
+            IBOFStatistics.CurrentClientCount = 0;
             ClientCountChanged?.Invoke(0);
             // Called after Clear, so listeners always get an empty collection here.
             ClientListUpdated?.Invoke(_activeClients);

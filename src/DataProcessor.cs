@@ -54,6 +54,7 @@ namespace BriviTro
         // File path to persist symbols between restarts
         private readonly string SymbolsFilePath = Path.Combine(AppContext.BaseDirectory, SymbolsFileName);
         private readonly object _symbolsFileLock = new object();
+        private readonly object _processLock = new object();
 
         public DataProcessor()
         {
@@ -81,7 +82,14 @@ namespace BriviTro
         {
             // 50ms intervalle veriyi oku dönüştür ve pakete aktar.
             _processTimer = new System.Timers.Timer(50);
-            _processTimer.Elapsed += ProcessBuffer;
+            // Ticks never overlap: a tick that finds the previous one still processing is skipped,
+            // so packets are applied in order and counters are not raced.
+            _processTimer.Elapsed += (s, e) =>
+            {
+                if (!Monitor.TryEnter(_processLock)) return;
+                try { ProcessBuffer(s, e); }
+                finally { Monitor.Exit(_processLock); }
+            };
             _processTimer.AutoReset = true;
 
             // İşlenmiş veriyi 100 milisaniyede bir gönderir.
@@ -907,8 +915,9 @@ namespace BriviTro
             if (!map.TryGetValue(key, out var raw) || string.IsNullOrWhiteSpace(raw))
                 return false;
 
-            // Try invariant parse (most feeds use '.' decimal separator)
-            if (decimal.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+            // Try invariant parse (most feeds use '.' decimal separator); no thousands separator, so
+            // a local-format "301,25" falls through to the fallback instead of reading as 30125
+            if (decimal.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                 return true;
 
             // As a fallback try current culture (in case the feed uses local format)

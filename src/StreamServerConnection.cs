@@ -472,7 +472,11 @@ namespace BriviTro
 
         private void StartDataReceiverThread()
         {
-            System.Threading.Thread dataThread = new(ReceiveLoop);
+            // The thread gets this session's client and stream now, not whatever the fields hold
+            // when it runs: a later Connect replaces the fields.
+            var client = _client;
+            var stream = _stream;
+            System.Threading.Thread dataThread = new(() => ReceiveLoop(client, stream));
             dataThread.IsBackground = true;
             dataThread.Start();
         }
@@ -482,16 +486,16 @@ namespace BriviTro
         /// framing, so one event may carry part of a message or several messages, and a multi-byte
         /// UTF-8 character split across reads decodes incorrectly.
         /// </summary>
-        private void ReceiveLoop()
+        private void ReceiveLoop(TcpClient? client, NetworkStream? stream)
         {
             byte[] buffer = new byte[32768];
             try
             {
-                while (_client != null && _client.Connected)
+                while (client != null && client.Connected)
                 {
                     // Blocks until data arrives; Disconnect closing the stream unblocks it with an
                     // IOException or ObjectDisposedException.
-                    int bytesRead = _stream!.Read(buffer, 0, buffer.Length);
+                    int bytesRead = stream!.Read(buffer, 0, buffer.Length);
                     if (bytesRead > 0)
                     {
                         // IBOF istatistikleri: StreamServer alınan byte toplamı
@@ -528,9 +532,12 @@ namespace BriviTro
             }
             finally
             {
-                // Every exit from the loop ends the session, including a disconnect that another
-                // thread already made.
-                try { Disconnect(); } catch { }
+                // Every exit from the loop ends this thread's session, unless it was already
+                // disconnected and perhaps replaced by a new one.
+                if (client == _client)
+                {
+                    try { Disconnect(); } catch { }
+                }
             }
         }
     }

@@ -206,7 +206,8 @@ namespace BriviTro
         {
             try
             {
-                sw.WriteLine(line);
+                // IN and OUT lines come from different threads; one writer takes one line at a time
+                lock (sw) sw.WriteLine(line);
                 // AutoFlush true even so write immediately
             }
             catch

@@ -264,15 +264,15 @@ namespace BriviTro
         /// </summary>
         public void RemoveSymbols(params string[] symbolCodes)
         {
-            // Codes are trimmed and uppercased before lookup. A symbol stored in lowercase or with
-            // spaces by AddSymbols or SetWatchedSymbols will not match here.
+            // A code stored as given (lowercase or with spaces, by AddSymbols or SetWatchedSymbols)
+            // is removed as it stands; any other code is trimmed and uppercased before lookup.
             if (symbolCodes == null) return;
 
             bool changed = false;
             foreach (var code in symbolCodes)
             {
                 if (string.IsNullOrWhiteSpace(code)) continue;
-                string normalized = code.Trim().ToUpperInvariant();
+                string normalized = _watchedSymbols.Contains(code) ? code : code.Trim().ToUpperInvariant();
 
                 if (_watchedSymbols.Remove(normalized))
                 {
@@ -339,9 +339,8 @@ namespace BriviTro
                 // position.
                 if (e.Y < HeaderHeight)
                 {
-                    // With no columns there is nothing to choose from the grid, so the menu is not
-                    // shown.
-                    if (_properties.Length > 0)
+                    // Shown with no visible columns too, so hidden columns can be brought back.
+                    if (_allPossibleColumns.Length > 0)
                         _headerContextMenu.Show(this, e.Location);
                 }
                 else
@@ -606,15 +605,13 @@ namespace BriviTro
         public void StartUpdating() => _updateTimer.Start();
         public void StopUpdating() => _updateTimer.Stop();
 
-        /// <summary>
-        /// The header menu is not in this list, and it is not disposed here.
-        /// </summary>
         protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
                 _updateTimer?.Dispose();
                 _contextMenu?.Dispose();
+                _headerContextMenu?.Dispose();
                 _font?.Dispose();
                 _textBrush?.Dispose();
                 _headerBrush?.Dispose();

@@ -107,7 +107,7 @@ namespace BriviTro
             };
             btnClose.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(80, 80, 90);
             btnClose.Click += (s, e) => Close();
-            btnClose.Location = new System.Drawing.Point(this.ClientSize.Width - btnClose.Width - 15, 9);
+            btnClose.Location = new System.Drawing.Point(bottomPanel.Width - btnClose.Width - 15, 9);
             btnClose.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
 
             bottomPanel.Controls.Add(btnClose);

@@ -154,7 +154,7 @@ namespace BriviTro
                 var settings = new WatchListSettings
                 {
                     Symbols = _watchControl.GetWatchedSymbols().ToList(),
-                    VisibleColumns = _watchControl?.GetType().GetProperty("_visibleColumns", BindingFlags.NonPublic | BindingFlags.Instance) == null
+                    VisibleColumns = _watchControl?.GetType().GetField("_visibleColumns", BindingFlags.NonPublic | BindingFlags.Instance) == null
                         ? Array.Empty<string>()
                         : (_watchControl?.GetType().GetField("_visibleColumns", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(_watchControl) as string[] ?? Array.Empty<string>())
                 };

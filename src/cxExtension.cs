@@ -84,7 +84,7 @@ namespace BriviTro
 
                 // Lunar checks come before the fixed Gregorian ones, so a date that matches both
                 // gets the lunar result.
-                if (Month == "09" && Day == "30") // Ramazan Bayramı Arefesi
+                if (Month == "09" && dateX.AddDays(1).ToString("MM", HijriCalendar) == "10") // Ramazan Bayramı Arefesi (ayın son günü: 29 veya 30)
                     return 1;
                 if (Month == "10" && Day == "01") // Ramazan Bayramı Birinci Günü
                     return 2;

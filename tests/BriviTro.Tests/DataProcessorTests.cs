@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 
 namespace BriviTro.Tests
@@ -29,8 +30,24 @@ namespace BriviTro.Tests
             processor.AppendData("H;3=2|");
 
             Assert.True(Ui.WaitUntil(() => DataProcessor._symbols.ContainsKey("RULESPLIT")));
+
+            // A price in the local (Turkish) format.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("tr-TR");
+            processor.AppendData("YU;1=RULECOMMA;2=IMKBH;3=7,25|");
+            Assert.True(Ui.WaitUntil(() => DataProcessor._symbols.TryGetValue("RULECOMMA", out var c) && c.LastPrice != 0));
+            CultureInfo.DefaultThreadCurrentCulture = null;
+
+            // A batch still being processed (slow SymbolAdded subscriber) when newer packets arrive.
+            processor.SymbolAdded += key => { if (key == "RULEORDER") Thread.Sleep(500); };
+            processor.AppendData("YU;1=RULEORDER;2=IMKBH;3=1|");
+            Assert.True(Ui.WaitUntil(() => DataProcessor._symbols.ContainsKey("RULEORDER")));
+            processor.AppendData("YU;1=RULEORDER;2=IMKBH;3=2|");
+            Ui.Pump(1000);
+
             processor.Stop();
             var s = DataProcessor._symbols;
+            Assert.Equal(2m, s["RULEORDER"].LastPrice);
+            Assert.Equal(7.25m, s["RULECOMMA"].LastPrice);
             Assert.Equal(7.5m, s["RULE1"].LastPrice);
             Assert.False(s.ContainsKey("BAD NAME"));
             Assert.False(s.ContainsKey("THYAO.E"));

@@ -72,6 +72,7 @@ namespace BriviTro.Tests
             Ui.Raise(box, "OnKeyDown", new KeyEventArgs(Keys.Enter));
             var grid = WatchListForm.reference.Controls.OfType<SymbolWatchListControl>().Single();
             Assert.Equal(new[] { "WATCHME" }, grid.GetWatchedSymbols());
+            Assert.Contains("LastPrice", File.ReadAllText(settingsFile));
 
             Ui.Raise(grid, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
             Ui.Field<ContextMenuStrip>(grid, "_headerContextMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "High").PerformClick();
@@ -94,6 +95,20 @@ namespace BriviTro.Tests
 
             Assert.Empty(grid.GetWatchedSymbols());
             Assert.DoesNotContain("WATCHME", File.ReadAllText(settingsFile));
+            WatchListForm.reference.Close();
+
+            // A symbol saved in lowercase with spaces, and the last visible column hidden.
+            File.WriteAllText(settingsFile, "{\"Symbols\": [\" watchme\"], \"VisibleColumns\": [\"Code\"]}");
+            WatchListForm.ShowWatchlistForm();
+            grid = WatchListForm.reference.Controls.OfType<SymbolWatchListControl>().Single();
+            Ui.Raise(grid, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 30, 0));
+            Ui.Field<ContextMenuStrip>(grid, "_contextMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == "Sembolü Sil").PerformClick();
+            Assert.Empty(grid.GetWatchedSymbols());
+            var header = Ui.Field<ContextMenuStrip>(grid, "_headerContextMenu");
+            header.Items.Cast<ToolStripItem>().Single(i => i.Text == "Code").PerformClick();
+            header.Close();
+            Ui.Raise(grid, "OnMouseClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+            Assert.True(header.Visible);
             WatchListForm.reference.Close();
         }
     }

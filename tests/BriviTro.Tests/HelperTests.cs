@@ -45,6 +45,8 @@ namespace BriviTro.Tests
             Assert.Equal(2, new DateTime(2026, 12, 12)._HolidayStatusWeekDays());
             Assert.Equal(2, new DateTime(2026, 10, 29)._HolidayStatusWeekDays());
             Assert.Equal(1, new DateTime(2026, 10, 28)._HolidayStatusWeekDays());
+            // Ramazan of 1444 has 29 days, so its eve is the 29th.
+            Assert.Equal(1, new DateTime(2023, 4, 20)._HolidayStatusWeekDays());
         }
     }
 }

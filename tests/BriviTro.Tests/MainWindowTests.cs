@@ -74,6 +74,30 @@ namespace BriviTro.Tests
         }
 
         [Fact]
+        public void Session_ReconnectedFromItsDisconnectEvent_OutlivesTheOldReceiveThread()
+        {
+            using var feed = StandIn.Feed(Ui.FreePort());
+            var conn = new StreamServerConnection("127.0.0.1", feed.Port, "testuser", "password");
+            var received = new StringBuilder();
+            int testThread = Thread.CurrentThread.ManagedThreadId;
+            bool reconnect = true;
+            // A slow log subscriber holds the old receive thread until the new session is up.
+            conn.LogMessage += m => { if (Thread.CurrentThread.ManagedThreadId != testThread) Thread.Sleep(500); };
+            conn.DataReceived += d => { lock (received) received.Append(d); };
+            conn.ConnectionStatusChanged += (up, m) => { if (!up && reconnect) { reconnect = false; conn.Connect(); } };
+            conn.Connect();
+            Assert.True(conn.IsConnected);
+            Ui.Pump(300);
+
+            conn.Disconnect(); // as the health check does on a silent link
+            Ui.Pump(1500);
+            Assert.True(conn.IsConnected);
+            feed.Type("YU;1=AGAIN;2=IMKBH;3=1");
+            Assert.True(Ui.WaitUntil(() => { lock (received) return received.ToString().Contains("AGAIN"); }));
+            conn.Disconnect();
+        }
+
+        [Fact]
         public void ClientList_AndStatistics_FollowClientsAndPackets()
         {
             using var feed = StandIn.Feed(Ui.FreePort());
@@ -142,11 +166,14 @@ namespace BriviTro.Tests
             using var window = new MainWindow();
             TreeView tree = null;
             string header = null;
+            bool closeInside = false;
 
             using (Ui.Watch<VersionHistoryForm>(dialog =>
             {
                 tree = dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<TreeView>()).Single();
                 header = string.Join("|", dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<Label>()).Select(l => l.Text));
+                var close = dialog.Controls.Cast<Control>().SelectMany(c => c.Controls.OfType<Button>()).Single();
+                closeInside = close.Parent.ClientRectangle.Contains(close.Bounds);
                 dialog.Close();
             }))
             {
@@ -158,6 +185,7 @@ namespace BriviTro.Tests
             Assert.StartsWith($"v{version} - ", tree.Nodes[0].Text);
             Assert.True(tree.Nodes[0].IsExpanded);
             Assert.NotEmpty(tree.Nodes[0].Nodes);
+            Assert.True(closeInside);
 
             window.Click("mnuWatchList");
             Assert.True(WatchListForm.reference.Visible);
