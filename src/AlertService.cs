@@ -19,7 +19,7 @@ namespace BriviTro
     /// </summary>
     public static class AlertService
     {
-        // SMTP configuration для Exchange Online (Office 365)
+        // SMTP configuration for Exchange Online (Office 365)
         private const string SmtpUsername = "system@alerts.example";
         private const string EmailFrom = "sender@alerts.example";
         private const string EmailTo = "monitor@alerts.example";

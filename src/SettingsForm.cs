@@ -125,7 +125,7 @@ namespace BriviTro
             // Clamped to the 50 to 3,600,000 range of the control.
             numBroadcastMs.Value = Math.Min(Math.Max(AppSettings.Instance.BroadcastIntervalMs, (int)numBroadcastMs.Minimum), (int)numBroadcastMs.Maximum);
 
-            // Yeni RefreshChunkSize ile numRefreshChunk
+            // RefreshChunkSize ile numRefreshChunk
             var refreshChunkControl = this.Controls.Find("numRefreshChunk", true).FirstOrDefault() as NumericUpDown;
             if (refreshChunkControl != null)
             {
@@ -301,7 +301,7 @@ namespace BriviTro
                 AppSettings.Instance.ClientPackageFormat = cmbPackageFormat.SelectedIndex == 0 ? "OPTIMUS" : "DIGER";
                 AppSettings.Instance.BroadcastIntervalMs = (int)numBroadcastMs.Value;
                 
-                // Yeni RefreshChunkSize ile numRefreshChunk
+                // RefreshChunkSize ile numRefreshChunk
                 var refreshChunkControl = this.Controls.Find("numRefreshChunk", true).FirstOrDefault() as NumericUpDown;
                 if (refreshChunkControl != null)
                 {

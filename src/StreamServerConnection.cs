@@ -22,7 +22,7 @@ namespace BriviTro
         private NetworkStream? _stream;
         private System.Threading.Timer? _heartbeatTimer;
 
-        // YENİ: Yönetilebilir health-check timer'ı referansı
+        // Yönetilebilir health-check timer'ı referansı
         private System.Threading.Timer? _connectionHealthTimer;
 
         /// <summary>
@@ -38,13 +38,13 @@ namespace BriviTro
         /// </summary>
         private const int ConnectionTimeoutMs = 60000;          // 60 sn (cevap gelmezse otomatik kapat)
 
-        // YENİ: Bağlantının kurulduğu zamanı tutan property
+        // Bağlantının kurulduğu zamanı tutan property
         public DateTime? FirstConnectTime { get; private set; }
 
-        // YENİ: Son veri alınma zamanını tutan property
+        // Son veri alınma zamanını tutan property
         public DateTime LastDataReceivedTime { get; private set; }
 
-        // YENİ: Toplam bytes/pkt sayaçları
+        // Toplam bytes/pkt sayaçları
         public long BytesReceived { get; private set; } = 0;
         public long PacketsReceived { get; private set; } = 0;
 
@@ -67,7 +67,7 @@ namespace BriviTro
         /// </summary>
         private bool ConnectTrying = false; // thread-safety için lock ile kullanılacak
 
-        // --- YENİ: SYMBOLDEF request sadece bir kez gönderilsin ---
+        // SYMBOLDEF request sadece bir kez gönderilsin
         private bool _symbolDefRequested = false;
 
         public StreamServerConnection(string ip, int port, string username, string password)
@@ -89,7 +89,7 @@ namespace BriviTro
         /// </summary>
         public void Connect()
         {
-            // Thread-safety: paralel connect girişimi kısa süre içinde harca bağlı actual bağlantı açılır denenirsa engelle
+            // Thread-safety: paralel connect girişimlerini engelle
             lock (this)
             {
                 // The flag check and set happen under the lock so only one caller proceeds; the
@@ -130,7 +130,7 @@ namespace BriviTro
                     _stream = _client.GetStream();
                     LogMessage?.Invoke("Bağlantı kuruldu. Login mesajı gönderiliyor.");
 
-                    // YENİ: IBOFStatistics ile connect zamanını kaydet
+                    // IBOFStatistics ile connect zamanını kaydet
                     IBOFStatistics.StreamServerConnectTime = DateTime.Now;
 
                     // Login must be answered before the receive thread starts; otherwise two
@@ -143,7 +143,7 @@ namespace BriviTro
                         return;
                     }
 
-                    // --- YENİ: MWPM açılışında SYMBOLDEF Request gönder (sadece bir kez) ---
+                    // MWPM açılışında SYMBOLDEF Request gönder (sadece bir kez)
                     try
                     {
                         SendSymbolDefRequest();
@@ -154,7 +154,7 @@ namespace BriviTro
                         Logger.LogException(ex, "SendSymbolDefRequest");
                     }
 
-                    // --- YENİ: Data completion request'leri gönder (login sonrası) ---
+                    // Data completion request'leri gönder (login sonrası)
                     try
                     {
                         SendDataCompletionBistRequest();

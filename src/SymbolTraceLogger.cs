@@ -129,7 +129,7 @@ namespace BriviTro
             }
         }
 
-        // Betik: Frames / {...} içindeki paketleri ayrıştırır ve UPD/REF paketlerinden sembolleri çıkarır.
+        // Frame'ler ve '|' parçaları içindeki paketleri ayrıştırır ve UPD/REF paketlerinden sembolleri çıkarır.
         // Sadece çıkarılan sembolü dinlenen (IsLogging) ise hedefli log satırı ekler.
         public static void LogOutgoingPacket(string rawPacket)
         {
@@ -142,7 +142,7 @@ namespace BriviTro
                 var opStart = DataProcessor.OpPStart;
                 var opEnd = DataProcessor.OpPEnd;
 
-                // 1) '{' ... '}' arası paketleri dene (tipik frame formatı)
+                // OpPStart ... OpPEnd arası paketleri dene (tipik frame formatı)
                 int idx = 0;
                 while (idx < rawPacket.Length)
                 {
@@ -160,7 +160,7 @@ namespace BriviTro
                         break;
                 }
 
-                // 2) '|' ile ayrılmış parçaları tek tek kontrol et.
+                // '|' ile ayrılmış parçaları tek tek kontrol et.
                 var parts = rawPacket.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var part in parts)
                 {

@@ -71,9 +71,9 @@ namespace BriviTro
         };
         private readonly ContextMenuStrip _headerContextMenu = new();
 
-        public event Action<string[]>? WatchedSymbolsChanged; // new event
-        public event Action<string[]>? VisibleColumnsChanged; // yeni event: sadece görünümü değiştirenler
-        public event Action<string, bool>? TraceStatusChanged; // yeni event: trace toggle için
+        public event Action<string[]>? WatchedSymbolsChanged;
+        public event Action<string[]>? VisibleColumnsChanged; // sadece görünümü değiştirenler
+        public event Action<string, bool>? TraceStatusChanged; // trace toggle için
 
         public SymbolWatchListControl()
         {
