@@ -493,9 +493,9 @@ namespace BriviTro
             {
                 // The symbol is fetched again by key because it may have been removed by a
                 // concurrent invalid-name package since GetOrAdd; in that case nothing is queued.
-                if (_symbols.TryGetValue(key, out var symbolX))
+                if (_symbols.TryGetValue(key, out var storedSymbol))
                 {
-                    string pkg = BuildClientUpdatePackage(symbolX);
+                    string pkg = BuildClientUpdatePackage(storedSymbol);
                     // An empty string means no client output: an invalid name, the skipped symbol,
                     // or a format other than OPTIMUS.
                     if (pkg!="")
@@ -688,16 +688,16 @@ namespace BriviTro
         }
 
         // Build a client package for the symbol; only the OPTIMUS format produces output
-        public String BuildClientUpdatePackage(Symbol symbolX )
+        public String BuildClientUpdatePackage(Symbol symbol)
         {
             var fmt = AppSettings.Instance.ClientPackageFormat?.Trim()?.ToUpperInvariant() ?? "DIGER";
             StringBuilder sb = new StringBuilder();
             // Validation runs before any field access, so a null symbol returns empty here instead
             // of throwing.
-            if (!SymbolNameValidator.IsValidSymbol(symbolX?.Code ?? string.Empty, symbolX?.Prefix ?? string.Empty))
+            if (!SymbolNameValidator.IsValidSymbol(symbol?.Code ?? string.Empty, symbol?.Prefix ?? string.Empty))
                 return string.Empty;
 
-            if (symbolX.Code == "THYAO.E")
+            if (symbol.Code == "THYAO.E")
                 return "";
 
             if (fmt == "OPTIMUS")
@@ -706,19 +706,19 @@ namespace BriviTro
                 // Format: o(p)UPD{SymboCode};13{BidPrice};14{AskPrice};15{LastPrice};17{AveragePrice};23{LowPrice};24{HighPrice};25{SettlementPrice};26{PreviousClosePrice}o(p)
                 // Fields 25 and 26 are sent only for VIP symbols
                 
-                if (symbolX.Prefix== "VIP")
+                if (symbol.Prefix== "VIP")
                 {
                 sb.Append(OpPStart);
                 sb.Append("UPD");
-                sb.Append(symbolX.Code + ";");
-                sb.Append("13" + symbolX.BidPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("14" + symbolX.AskPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("15" + symbolX.LastPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("17" + symbolX.AveragePrice.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("23" + symbolX.Low.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("24" + symbolX.High.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("25" + symbolX.SettlementPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                sb.Append("26" + symbolX.PrevSettlementPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append(symbol.Code + ";");
+                sb.Append("13" + symbol.BidPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("14" + symbol.AskPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("15" + symbol.LastPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("17" + symbol.AveragePrice.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("23" + symbol.Low.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("24" + symbol.High.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("25" + symbol.SettlementPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                sb.Append("26" + symbol.PrevSettlementPrice.ToString(CultureInfo.InvariantCulture) + ";");
                 sb.Append(OpPEnd);
 
                 }
@@ -727,13 +727,13 @@ namespace BriviTro
                 {
                     sb.Append(OpPStart);
                     sb.Append("UPD");
-                    sb.Append(symbolX.Code + ";");
-                    sb.Append("13" + symbolX.BidPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                    sb.Append("14" + symbolX.AskPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                    sb.Append("15" + symbolX.LastPrice.ToString(CultureInfo.InvariantCulture) + ";");
-                    sb.Append("17" + symbolX.AveragePrice.ToString(CultureInfo.InvariantCulture) + ";");
-                    sb.Append("23" + symbolX.Low.ToString(CultureInfo.InvariantCulture) + ";");
-                    sb.Append("24" + symbolX.High.ToString(CultureInfo.InvariantCulture) + ";");
+                    sb.Append(symbol.Code + ";");
+                    sb.Append("13" + symbol.BidPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                    sb.Append("14" + symbol.AskPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                    sb.Append("15" + symbol.LastPrice.ToString(CultureInfo.InvariantCulture) + ";");
+                    sb.Append("17" + symbol.AveragePrice.ToString(CultureInfo.InvariantCulture) + ";");
+                    sb.Append("23" + symbol.Low.ToString(CultureInfo.InvariantCulture) + ";");
+                    sb.Append("24" + symbol.High.ToString(CultureInfo.InvariantCulture) + ";");
                     sb.Append(OpPEnd);
                 }
 
@@ -976,6 +976,6 @@ namespace BriviTro
         /// <summary>
         /// Compiled once and shared by every DT package.
         /// </summary>
-        private static readonly System.Text.RegularExpressions.Regex _tsRegex = new System.Text.RegularExpressions.Regex(@"\d{14}", System.Text.RegularExpressions.RegexOptions.Compiled);
+        private static readonly Regex _tsRegex = new Regex(@"\d{14}", RegexOptions.Compiled);
     }
 }

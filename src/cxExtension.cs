@@ -20,10 +20,10 @@ namespace BriviTro
             {
                 var type = panel.GetType();
                 // The lookup runs on the runtime type, so subclasses of Panel are covered too.
-                var Property = type.GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (Property != null)
+                var property = type.GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (property != null)
                 {
-                    Property.SetValue(panel, setting);
+                    property.SetValue(panel, setting);
                 }
                 else
                 {
@@ -44,10 +44,10 @@ namespace BriviTro
             try
             {
                 var type = listview.GetType();
-                var Property = type.GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (Property != null)
+                var property = type.GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic);
+                if (property != null)
                 {
-                    Property.SetValue(listview, setting);
+                    property.SetValue(listview, setting);
                 }
                 else
                 {
@@ -64,63 +64,62 @@ namespace BriviTro
         /// Returns 0 for a trading day, 1 for a half day (eve) and 2 for a full holiday; weekends
         /// always return 2.
         /// </summary>
-        public static int _HolidayStatusWeekDays(this DateTime dateX)
+        public static int _HolidayStatusWeekDays(this DateTime date)
         {
-            int h = 0;
             try
             {
                 // 1 for half day
                 // 2 for full
-                if (dateX.DayOfWeek == DayOfWeek.Sunday || dateX.DayOfWeek == DayOfWeek.Saturday)
+                if (date.DayOfWeek == DayOfWeek.Sunday || date.DayOfWeek == DayOfWeek.Saturday)
                     return 2;
 
                 // The ar-SA culture formats dates in the Hijri calendar, so the religious holidays
                 // move with the lunar year; for example, Hijri 10/01 returns 2.
-                CultureInfo HijriCalendar = System.Globalization.CultureInfo.CreateSpecificCulture("ar-SA");
+                CultureInfo hijriCulture = CultureInfo.CreateSpecificCulture("ar-SA");
                 // Day and month are compared as two-digit strings, so the leading zero in checks
                 // like "09" is required.
-                string Day = dateX.ToString("dd", HijriCalendar);
-                string Month = dateX.ToString("MM", HijriCalendar);
+                string hijriDay = date.ToString("dd", hijriCulture);
+                string hijriMonth = date.ToString("MM", hijriCulture);
 
                 // Lunar checks come before the fixed Gregorian ones, so a date that matches both
                 // gets the lunar result.
-                if (Month == "09" && dateX.AddDays(1).ToString("MM", HijriCalendar) == "10") // Ramazan Bayramı Arefesi (ayın son günü: 29 veya 30)
+                if (hijriMonth == "09" && date.AddDays(1).ToString("MM", hijriCulture) == "10") // Ramazan Bayramı Arefesi (ayın son günü: 29 veya 30)
                     return 1;
-                if (Month == "10" && Day == "01") // Ramazan Bayramı Birinci Günü
+                if (hijriMonth == "10" && hijriDay == "01") // Ramazan Bayramı Birinci Günü
                     return 2;
-                if (Month == "10" && Day == "02") // Ramazan Bayramı İkinci Günü
+                if (hijriMonth == "10" && hijriDay == "02") // Ramazan Bayramı İkinci Günü
                     return 2;
-                if (Month == "10" && Day == "03") // Ramazan Bayramı Üçüncü Günü
+                if (hijriMonth == "10" && hijriDay == "03") // Ramazan Bayramı Üçüncü Günü
                     return 2;
-                if (Month == "12" && Day == "09") // Kurban Bayramı Arefe Günü
+                if (hijriMonth == "12" && hijriDay == "09") // Kurban Bayramı Arefe Günü
                     return 1;
-                if (Month == "12" && Day == "10") // Kurban Bayramı Birinci Günü
+                if (hijriMonth == "12" && hijriDay == "10") // Kurban Bayramı Birinci Günü
                     return 2;
-                if (Month == "12" && Day == "11") // Kurban Bayramı İkinci Günü
+                if (hijriMonth == "12" && hijriDay == "11") // Kurban Bayramı İkinci Günü
                     return 2;
-                if (Month == "12" && Day == "12") // Kurban Bayramı Üçüncü Günü
+                if (hijriMonth == "12" && hijriDay == "12") // Kurban Bayramı Üçüncü Günü
                     return 2;
-                if (Month == "12" && Day == "13") // Kurban Bayramı Dördüncü Günü
+                if (hijriMonth == "12" && hijriDay == "13") // Kurban Bayramı Dördüncü Günü
                     return 2;
-                // These fixed dates use the Gregorian fields of dateX, not the Hijri strings.
-                if (dateX.Month == 1 && dateX.Day == 1) // Yılbaşı Günü
+                // These fixed dates use the Gregorian fields of date, not the Hijri strings.
+                if (date.Month == 1 && date.Day == 1) // Yılbaşı Günü
                     return 2;
-                if (dateX.Month == 4 && dateX.Day == 23) // Ulusal Egemenlik ve Çocuk Bayramı
+                if (date.Month == 4 && date.Day == 23) // Ulusal Egemenlik ve Çocuk Bayramı
                     return 2;
-                if (dateX.Month == 5 && dateX.Day == 1) // Emek ve Dayanışma Günü
+                if (date.Month == 5 && date.Day == 1) // Emek ve Dayanışma Günü
                     return 2;
-                if (dateX.Month == 5 && dateX.Day == 19) // Atatürk'ü Anma Gençlik ve Spor Günü
+                if (date.Month == 5 && date.Day == 19) // Atatürk'ü Anma Gençlik ve Spor Günü
                     return 2;
-                if (dateX.Month == 7 && dateX.Day == 15) // Demokrasi ve Milli Birlik Günü
+                if (date.Month == 7 && date.Day == 15) // Demokrasi ve Milli Birlik Günü
                     return 2;
-                if (dateX.Month == 8 && dateX.Day == 30) // Zafer Bayramı
+                if (date.Month == 8 && date.Day == 30) // Zafer Bayramı
                     return 2;
-                if (dateX.Month == 10 && dateX.Day == 28) // Cumhuriyet Bayramı Arefesi
+                if (date.Month == 10 && date.Day == 28) // Cumhuriyet Bayramı Arefesi
                     return 1;
-                if (dateX.Month == 10 && dateX.Day == 29) // Cumhuriyet Bayramı
+                if (date.Month == 10 && date.Day == 29) // Cumhuriyet Bayramı
                     return 2;
 
-                return h;
+                return 0;
             }
             catch
             {
