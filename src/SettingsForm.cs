@@ -125,35 +125,23 @@ namespace BriviTro
             // Clamped to the 50 to 3,600,000 range of the control.
             numBroadcastMs.Value = Math.Min(Math.Max(AppSettings.Instance.BroadcastIntervalMs, (int)numBroadcastMs.Minimum), (int)numBroadcastMs.Maximum);
 
-            // RefreshChunkSize ile numRefreshChunk
-            var refreshChunkControl = this.Controls.Find("numRefreshChunk", true).FirstOrDefault() as NumericUpDown;
-            if (refreshChunkControl != null)
-            {
-                // Clamped to the 1 to 1000 range of the control.
-                refreshChunkControl.Value = Math.Min(Math.Max(AppSettings.Instance.RefreshChunkSize, (int)refreshChunkControl.Minimum), (int)refreshChunkControl.Maximum);
-            }
+            // Clamped to the 1 to 1000 range of the control.
+            numRefreshChunk.Value = Math.Min(Math.Max(AppSettings.Instance.RefreshChunkSize, (int)numRefreshChunk.Minimum), (int)numRefreshChunk.Maximum);
 
             // Alerts
-            var chkEmail = this.Controls.Find("chkEnableEmailAlert", true).FirstOrDefault() as CheckBox;
-            if (chkEmail != null) chkEmail.Checked = AppSettings.Instance.EnableEmailAlert;
-            var chkPush = this.Controls.Find("chkEnablePushAlert", true).FirstOrDefault() as CheckBox;
-            if (chkPush != null) chkPush.Checked = AppSettings.Instance.EnablePushAlert;
+            chkEnableEmailAlert.Checked = AppSettings.Instance.EnableEmailAlert;
+            chkEnablePushAlert.Checked = AppSettings.Instance.EnablePushAlert;
 
             // YR Scheduler
-            var chkYR = this.Controls.Find("chkYRSchedulerEnabled", true).FirstOrDefault() as CheckBox;
-            if (chkYR != null) chkYR.Checked = AppSettings.Instance.YRSchedulerEnabled;
-            
-            var lstYR = this.Controls.Find("lstYRTimes", true).FirstOrDefault() as ListBox;
-            if (lstYR != null)
+            chkYRSchedulerEnabled.Checked = AppSettings.Instance.YRSchedulerEnabled;
+
+            lstYRTimes.Items.Clear();
+            if (AppSettings.Instance.YRScheduledTimes != null)
             {
-                lstYR.Items.Clear();
-                if (AppSettings.Instance.YRScheduledTimes != null)
-                {
-                    // Stored times are added as they are, without the HH:mm check that the add
-                    // button applies.
-                    foreach (var t in AppSettings.Instance.YRScheduledTimes)
-                        lstYR.Items.Add(t);
-                }
+                // Stored times are added as they are, without the HH:mm check that the add
+                // button applies.
+                foreach (var t in AppSettings.Instance.YRScheduledTimes)
+                    lstYRTimes.Items.Add(t);
             }
         }
 
@@ -301,30 +289,18 @@ namespace BriviTro
                 AppSettings.Instance.ClientPackageFormat = cmbPackageFormat.SelectedIndex == 0 ? "OPTIMUS" : "DIGER";
                 AppSettings.Instance.BroadcastIntervalMs = (int)numBroadcastMs.Value;
                 
-                // RefreshChunkSize ile numRefreshChunk
-                var refreshChunkControl = this.Controls.Find("numRefreshChunk", true).FirstOrDefault() as NumericUpDown;
-                if (refreshChunkControl != null)
-                {
-                    AppSettings.Instance.RefreshChunkSize = (int)refreshChunkControl.Value;
-                }
+                AppSettings.Instance.RefreshChunkSize = (int)numRefreshChunk.Value;
 
                 // Alerts
-                var chkEmail = this.Controls.Find("chkEnableEmailAlert", true).FirstOrDefault() as CheckBox;
-                if (chkEmail != null) AppSettings.Instance.EnableEmailAlert = chkEmail.Checked;
-                var chkPush = this.Controls.Find("chkEnablePushAlert", true).FirstOrDefault() as CheckBox;
-                if (chkPush != null) AppSettings.Instance.EnablePushAlert = chkPush.Checked;
+                AppSettings.Instance.EnableEmailAlert = chkEnableEmailAlert.Checked;
+                AppSettings.Instance.EnablePushAlert = chkEnablePushAlert.Checked;
 
                 // YR Scheduler
-                var chkYR = this.Controls.Find("chkYRSchedulerEnabled", true).FirstOrDefault() as CheckBox;
-                if (chkYR != null) AppSettings.Instance.YRSchedulerEnabled = chkYR.Checked;
-                
-                var lstYR = this.Controls.Find("lstYRTimes", true).FirstOrDefault() as ListBox;
-                if (lstYR != null)
-                {
-                    AppSettings.Instance.YRScheduledTimes = new System.Collections.Generic.List<string>();
-                    foreach (var item in lstYR.Items)
-                        AppSettings.Instance.YRScheduledTimes.Add(item?.ToString() ?? string.Empty);
-                }
+                AppSettings.Instance.YRSchedulerEnabled = chkYRSchedulerEnabled.Checked;
+
+                AppSettings.Instance.YRScheduledTimes = new List<string>();
+                foreach (var item in lstYRTimes.Items)
+                    AppSettings.Instance.YRScheduledTimes.Add(item?.ToString() ?? string.Empty);
 
                 // Every field is written to AppSettings.Instance before Save. An exception here
                 // leaves those in-memory values changed even though the dialog stays open.
@@ -357,11 +333,6 @@ namespace BriviTro
 
         private void BtnYRAddTime_Click(object sender, EventArgs e)
         {
-            var txtYRNewTime = this.Controls.Find("txtYRNewTime", true).FirstOrDefault() as TextBox;
-            var lstYRTimes = this.Controls.Find("lstYRTimes", true).FirstOrDefault() as ListBox;
-            
-            if (txtYRNewTime == null || lstYRTimes == null) return;
-            
             var time = (txtYRNewTime.Text ?? string.Empty).Trim();
             
             // Validate time format HH:mm
@@ -386,9 +357,6 @@ namespace BriviTro
 
         private void BtnYRRemoveTime_Click(object sender, EventArgs e)
         {
-            var lstYRTimes = this.Controls.Find("lstYRTimes", true).FirstOrDefault() as ListBox;
-            if (lstYRTimes == null) return;
-            
             // Does nothing when no time is selected.
             if (lstYRTimes.SelectedIndex >= 0)
             {
