@@ -190,11 +190,10 @@ namespace BriviTro
 
         private void TxtSymbol_TextChanged(object sender, EventArgs e)
         {
-            var tb = txtSymbol;
-            if (tb == null) return;
+            if (txtSymbol == null) return;
 
-            int selStart = tb.SelectionStart;
-            string original = tb.Text ?? string.Empty;
+            int selStart = txtSymbol.SelectionStart;
+            string original = txtSymbol.Text ?? string.Empty;
             string upper = original.ToUpperInvariant();
             // Drops every character outside A-Z, 0-9, underscore and hyphen, so "ab.c 1" becomes
             // "ABC1".
@@ -204,15 +203,15 @@ namespace BriviTro
             // second pass finds nothing to strip, so it stops there.
             if (filtered != upper)
             {
-                tb.Text = filtered;
+                txtSymbol.Text = filtered;
                 // The caret was measured on the unfiltered text, so it is clamped. A caret at 6 in
                 // "AB.C 1" ends at 4.
-                tb.SelectionStart = Math.Min(filtered.Length, selStart);
+                txtSymbol.SelectionStart = Math.Min(filtered.Length, selStart);
             }
-            else if (!string.Equals(tb.Text, filtered, StringComparison.Ordinal))
+            else if (!string.Equals(txtSymbol.Text, filtered, StringComparison.Ordinal))
             {
-                tb.Text = filtered;
-                tb.SelectionStart = Math.Min(filtered.Length, selStart);
+                txtSymbol.Text = filtered;
+                txtSymbol.SelectionStart = Math.Min(filtered.Length, selStart);
             }
         }
 
