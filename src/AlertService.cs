@@ -215,7 +215,7 @@ namespace BriviTro
         /// <summary>
         /// Email gönder (recovery veya hata)
         /// </summary>
-        private static void SendEmailAlert(string subject, string errorMessage, bool isRecovery)
+        private static void SendEmailAlert(string subject, string detailMessage, bool isRecovery)
         {
             // Fetched on every send; nothing is cached between alerts.
             string password = CredentialHelper.GetEmailPassword();
@@ -247,7 +247,7 @@ namespace BriviTro
                     emailBody.AppendLine($"Uygulama Sürümü: {GetAppVersion()}");
                     emailBody.AppendLine();
                     emailBody.AppendLine($"Detay:");
-                    emailBody.AppendLine(errorMessage);
+                    emailBody.AppendLine(detailMessage);
                     emailBody.AppendLine();
                     emailBody.AppendLine("---");
                     emailBody.AppendLine("Bu otomatik bir bildirimdir.");
@@ -363,9 +363,9 @@ namespace BriviTro
                         File.Delete(zipPath);
                     }
 
-                    using (var zipStream = System.IO.Compression.ZipFile.Open(zipPath, System.IO.Compression.ZipArchiveMode.Create))
+                    using (var zipArchive = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                     {
-                        zipStream.CreateEntryFromFile(todayLogFile, Path.GetFileName(todayLogFile), System.IO.Compression.CompressionLevel.Optimal);
+                        zipArchive.CreateEntryFromFile(todayLogFile, Path.GetFileName(todayLogFile), CompressionLevel.Optimal);
                     }
                     
                     Logger.LogInfo($"AlertService: Log dosyası zip'lendi ({logInfo.Length / 1024}KB -> zip)");

@@ -221,13 +221,13 @@ namespace BriviTro
 
         public void ResetDailyTotals()
         {
-            foreach (var kvp in _activeClients.Values)
+            foreach (var handler in _activeClients.Values)
             {
                 try
                 {
-                    kvp.ResetDailyBytes();
+                    handler.ResetDailyBytes();
                     // lastSent is reported as 0 and the daily total as the value just reset.
-                    ClientBytesSentUpdated?.Invoke(kvp.ClientId, 0, kvp.DailyBytesSent);
+                    ClientBytesSentUpdated?.Invoke(handler.ClientId, 0, handler.DailyBytesSent);
                 }
                 catch { }
             }

@@ -32,7 +32,7 @@ namespace BriviTro
         private ToolStripMenuItem mnuConnection;
         private ToolStripMenuItem mnuConnect;
         private ToolStripMenuItem mnuDisconnect;
-        private ToolStripMenuItem mnuFile;
+        private ToolStripMenuItem mnuTools;
         private ToolStripMenuItem mnuSettings;
         private ToolStripMenuItem mnuWatchList;
         private ToolStripMenuItem mnuVersionHistory;
@@ -371,7 +371,7 @@ namespace BriviTro
             mnuConnection = new ToolStripMenuItem();
             mnuConnect = new ToolStripMenuItem();
             mnuDisconnect = new ToolStripMenuItem();
-            mnuFile = new ToolStripMenuItem();
+            mnuTools = new ToolStripMenuItem();
             mnuSettings = new ToolStripMenuItem();
             mnuWatchList = new ToolStripMenuItem();
             mnuVersionHistory = new ToolStripMenuItem();
@@ -389,7 +389,7 @@ namespace BriviTro
             // 
             // menuStrip
             // 
-            menuStrip.Items.AddRange(new ToolStripItem[] { mnuConnection, mnuFile });
+            menuStrip.Items.AddRange(new ToolStripItem[] { mnuConnection, mnuTools });
             menuStrip.Location = new Point(0, 0);
             menuStrip.Name = "menuStrip";
             menuStrip.Size = new Size(900, 24);
@@ -413,11 +413,11 @@ namespace BriviTro
             mnuDisconnect.Text = "Bağlantıyı Kes";
             mnuDisconnect.Click += MnuDisconnect_Click;
             // 
-            // mnuFile
+            // mnuTools
             // 
-            mnuFile.DropDownItems.AddRange(new ToolStripItem[] { mnuSettings, mnuWatchList, mnuVersionHistory, mnuTestAlert });
-            mnuFile.Name = "mnuFile";
-            mnuFile.Text = "Araçlar";
+            mnuTools.DropDownItems.AddRange(new ToolStripItem[] { mnuSettings, mnuWatchList, mnuVersionHistory, mnuTestAlert });
+            mnuTools.Name = "mnuTools";
+            mnuTools.Text = "Araçlar";
             // 
             // mnuSettings
             // 
